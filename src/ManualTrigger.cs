@@ -1,0 +1,226 @@
+using System.Collections.Generic;
+using RoR2;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace BetterEquipmentDronePlugin
+{
+    /// <summary>
+    /// Holds back gated equipment (Recycler, and Tricorn while it aims with the owner) on
+    /// managed drones until the owner presses their own equipment key; that press then fires
+    /// the gated equipment of the owner's drones.
+    /// </summary>
+    internal static class ManualTrigger
+    {
+        // How long an owner's key press counts as a request for the drones' gated equipment.
+        private const float RequestWindowSeconds = 0.2f;
+
+        private static readonly Dictionary<CharacterMaster, float> requestTimes =
+            new Dictionary<CharacterMaster, float>();
+
+        internal static void Init()
+        {
+            On.RoR2.EquipmentSlot.ExecuteIfReady += EquipmentSlot_ExecuteIfReady;
+        }
+
+        internal static void Dispose()
+        {
+            On.RoR2.EquipmentSlot.ExecuteIfReady -= EquipmentSlot_ExecuteIfReady;
+            requestTimes.Clear();
+        }
+
+        private static bool EquipmentSlot_ExecuteIfReady(On.RoR2.EquipmentSlot.orig_ExecuteIfReady orig, EquipmentSlot self)
+        {
+            CharacterBody body = self ? self.characterBody : null;
+            CharacterMaster owner = body ? body.master : null;
+            bool fromPlayer = owner && owner.playerCharacterMasterController;
+            if (fromPlayer)
+            {
+                // Recorded before orig so a drone use reached during this call already sees the
+                // request as current.
+                requestTimes[owner] = Time.time;
+            }
+            bool fired = orig.Invoke(self);
+            if (fromPlayer)
+            {
+                // Runs even when the owner's own equipment did not fire, so the key press alone
+                // releases the drones' gated equipment.
+                FireOwnersAimedDroneEquipment(owner);
+            }
+            return fired;
+        }
+
+        private static void FireOwnersAimedDroneEquipment(CharacterMaster owner)
+        {
+            if (!NetworkServer.active || BetterEquipmentDrone.modEnabled == null || !BetterEquipmentDrone.modEnabled.Value)
+            {
+                return;
+            }
+            foreach (CharacterMaster drone in DroneEquipmentOwnership.ManagedDronesOf(owner))
+            {
+                CharacterBody body = drone.GetBody();
+                EquipmentSlot droneSlot = body ? body.equipmentSlot : null;
+                if (droneSlot && IsGated(EquipmentCatalog.GetEquipmentDef(droneSlot.equipmentIndex)))
+                {
+                    // The drone use hits the PerformEquipmentAction hook, which passes because
+                    // requestTimes was just set for this owner.
+                    droneSlot.ExecuteIfReady();
+                }
+            }
+        }
+
+        internal static bool IsGated(EquipmentDef equipmentDef)
+        {
+            // With the manual option off nothing is gated, so Recycler and Tricorn fire whenever
+            // the drone AI uses them.
+            if (BetterEquipmentDrone.manualAimedEquipment == null || !BetterEquipmentDrone.manualAimedEquipment.Value)
+            {
+                return false;
+            }
+            if (equipmentDef == RoR2Content.Equipment.Recycle)
+            {
+                return true;
+            }
+            // Tricorn is gated only while it aims with the owner.
+            return equipmentDef == DLC1Content.Equipment.BossHunter
+                && (BetterEquipmentDrone.tricornAimsWithOwner == null || BetterEquipmentDrone.tricornAimsWithOwner.Value);
+        }
+
+        internal static bool WasRequestedBy(CharacterMaster owner)
+        {
+            float requestedAt;
+            // Inclusive window: a press 0.2s earlier still counts; owners never seen give false.
+            return owner && requestTimes.TryGetValue(owner, out requestedAt)
+                && Time.time - requestedAt <= RequestWindowSeconds;
+        }
+    }
+
+    /// <summary>
+    /// After a purchase, if the buyer holds no usable Multi-Shop Card, applies the card effect
+    /// from a usable card held by one of the buyer's minions, or, with the cross-player option,
+    /// by another player's minions. Server-only.
+    /// </summary>
+    internal static partial class MultiShopCardSupport
+    {
+        private const float RefundFraction = 0.1f;
+
+        internal static void Init()
+        {
+            On.RoR2.Items.MultiShopCardUtils.OnPurchase += MultiShopCardUtils_OnPurchase;
+        }
+
+        internal static void Dispose()
+        {
+            On.RoR2.Items.MultiShopCardUtils.OnPurchase -= MultiShopCardUtils_OnPurchase;
+        }
+
+        private static void MultiShopCardUtils_OnPurchase(On.RoR2.Items.MultiShopCardUtils.orig_OnPurchase orig, CostTypeDef.PayCostContext context, int moneyCost)
+        {
+            // orig runs first so the buyer's own card, if usable, applies its effect before the
+            // minion check.
+            orig.Invoke(context, moneyCost);
+
+            if (!NetworkServer.active)
+            {
+                return;
+            }
+            if (BetterEquipmentDrone.modEnabled == null || !BetterEquipmentDrone.modEnabled.Value)
+            {
+                return;
+            }
+
+            CharacterMaster activator = context.activatorMaster;
+            if (!activator || !activator.hasBody || !activator.playerCharacterMasterController)
+            {
+                return;
+            }
+
+            // Case 1: the buyer's own card already handled the purchase.
+            if (GetUsableCardSlot(activator))
+            {
+                return;
+            }
+
+            // Case 2 / 3: own minions first, then (optionally) other players' minions.
+            EquipmentSlot targetSlot = FindMinionCardSlot(activator)
+                ?? FindOtherPlayersMinionCardSlot(activator);
+            if (!targetSlot)
+            {
+                return;
+            }
+
+            ApplyCardEffect(context, moneyCost, activator.GetBody(), targetSlot);
+        }
+
+        /// <summary>
+        /// The master's card slot, if it holds an enabled Multi-Shop Card with at least one stock.
+        /// </summary>
+        private static EquipmentSlot GetUsableCardSlot(CharacterMaster master)
+        {
+            if (!master || !master.hasBody || !master.inventory)
+            {
+                return null;
+            }
+            // Disabled equipment or a different item makes a card unusable even if the slot has
+            // stock.
+            if (master.inventory.currentEquipmentIndex != DLC1Content.Equipment.MultiShopCard.equipmentIndex
+                || master.inventory.GetEquipmentDisabled())
+            {
+                return null;
+            }
+            EquipmentSlot slot = master.GetBody()?.equipmentSlot;
+            return (slot && slot.stock > 0) ? slot : null;
+        }
+
+        /// <summary>
+        /// First usable card among another player's minions, or null. Only with the
+        /// cross-player option.
+        /// </summary>
+        private static EquipmentSlot FindOtherPlayersMinionCardSlot(CharacterMaster buyer)
+        {
+            if (BetterEquipmentDrone.cardCoversAllPlayers == null || !BetterEquipmentDrone.cardCoversAllPlayers.Value)
+            {
+                return null;
+            }
+            foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
+            {
+                if (player && player.master && player.master != buyer)
+                {
+                    EquipmentSlot slot = FindMinionCardSlot(player.master);
+                    if (slot)
+                    {
+                        return slot;
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// First usable card among an owner's minions, read from the owner's minion group.
+        /// </summary>
+        private static EquipmentSlot FindMinionCardSlot(CharacterMaster owner)
+        {
+            // Minions are found through the owner's network id, so masters outside that group are
+            // never searched.
+            MinionOwnership.MinionGroup group = MinionOwnership.MinionGroup.FindGroup(owner.netId);
+            if (group == null)
+            {
+                return null;
+            }
+            foreach (MinionOwnership minion in group.members)
+            {
+                if (!minion)
+                {
+                    continue;
+                }
+                EquipmentSlot slot = GetUsableCardSlot(minion.GetComponent<CharacterMaster>());
+                if (slot)
+                {
+                    return slot;
+                }
+            }
+            return null;
+        }
+    }
+}
