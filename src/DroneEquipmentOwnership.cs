@@ -1,5 +1,4 @@
 using RoR2;
-using RoR2.CharacterAI;
 using System.Collections.Generic;
 using UnityEngine;
 

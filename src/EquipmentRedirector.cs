@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RoR2;
-using RoR2.CharacterAI;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -7,6 +7,8 @@ using RiskOfOptions.OptionConfigs;
 using RoR2;
 using UnityEngine;
 
+[assembly: HG.Reflection.SearchableAttribute.OptIn]
+
 namespace BetterEquipmentDronePlugin
 {
     /// <summary>
@@ -14,7 +16,7 @@ namespace BetterEquipmentDronePlugin
     /// different plugin with a separate config file.
     /// </summary>
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependencyAttribute("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
     public class BetterEquipmentDrone : BaseUnityPlugin
     {
         public const string PluginGUID = "Wrenfield.BetterEquipmentDrone";

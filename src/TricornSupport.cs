@@ -1,6 +1,4 @@
 using RoR2;
-using RoR2.CharacterAI;
-using RoR2.Navigation;
 using UnityEngine;
 
 namespace BetterEquipmentDronePlugin
