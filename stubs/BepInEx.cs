@@ -28,7 +28,7 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            SoftDependency = 2
+            SoftDependency
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags)

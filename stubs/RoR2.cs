@@ -58,7 +58,7 @@ namespace RoR2
 
         public static EquipmentDef GetEquipmentDef(EquipmentIndex equipmentIndex) => equipmentIndex >= 0 && (int)equipmentIndex < defs.Count ? defs[(int)equipmentIndex] : null;
 
-        public static EquipmentIndex FindEquipmentIndex(string equipmentName) => defs.Find(def => def.name == equipmentName)?.equipmentIndex ?? EquipmentIndex.None;
+        public static EquipmentIndex FindEquipmentIndex(string name) => defs.Find(def => def.name == name)?.equipmentIndex ?? EquipmentIndex.None;
     }
 
     public static class ItemCatalog
@@ -254,7 +254,6 @@ namespace RoR2
 
     public enum TeamIndex
     {
-        Neutral,
         Player,
         Monster
     }
