@@ -41,7 +41,7 @@ public abstract class HostTest : IDisposable
 
     protected static bool Use(CharacterMaster master) => master.GetBody().equipmentSlot.ExecuteIfReady();
 
-    /// The bodies that the last use of this equipment went to, in order.
+    /// The bodies that this equipment was used by, in order.
     protected static string UsedOn(EquipmentDef equipment) =>
         string.Join(", ", EquipmentSlot.uses.Where(use => use.equipment == equipment).Select(use => use.user.name));
 }
