@@ -623,7 +623,7 @@ namespace RoR2
 
     public class EntityStateMachine : MonoBehaviour
     {
-        public BaseGoldGatState state { get; private set; }
+        private BaseGoldGatState state;
 
         public void SetState(BaseGoldGatState newState)
         {
