@@ -239,12 +239,13 @@ namespace RoR2
 
     public class HealthComponent : MonoBehaviour
     {
-        public float health = 100f;
-        public float fullHealth = 100f;
+        private const float FullHealth = 100f;
+
+        public float health = FullHealth;
 
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0f;
-        public float healthFraction => health / fullHealth;
+        public float healthFraction => health / FullHealth;
     }
 
     public class HurtBox : MonoBehaviour
