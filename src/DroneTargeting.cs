@@ -129,7 +129,13 @@ internal static class DroneTargeting
         orig(self, targetingEquipmentIndex, userShouldAnticipateTarget);
 
         if (!Ready || BetterEquipmentDrone.modEnabled == null || !BetterEquipmentDrone.modEnabled.Value)
+        {
+            // With the mod switched off, this mod's indicator is hidden rather than left on a
+            // target that vanilla no longer aims at.
+            if (self)
+                ClearIndicator(self);
             return;
+        }
 
         // While a redirect is active, the owner's slot is retargeted from the owner's aim and the
         // drone branch below is skipped.

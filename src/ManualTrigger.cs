@@ -116,6 +116,9 @@ namespace BetterEquipmentDronePlugin
 
         private static void MultiShopCardUtils_OnPurchase(On.RoR2.Items.MultiShopCardUtils.orig_OnPurchase orig, CostTypeDef.PayCostContext context, int moneyCost)
         {
+            // Read before orig, because the buyer's own card spends its charge there and a card on
+            // its last charge would then look unusable to the check below.
+            bool buyerCardUsable = GetUsableCardSlot(context.activatorMaster);
             // orig runs first so the buyer's own card, if usable, applies its effect before the
             // minion check.
             orig.Invoke(context, moneyCost);
@@ -136,7 +139,7 @@ namespace BetterEquipmentDronePlugin
             }
 
             // Case 1: the buyer's own card already handled the purchase.
-            if (GetUsableCardSlot(activator))
+            if (buyerCardUsable)
             {
                 return;
             }

@@ -122,6 +122,12 @@ namespace BetterEquipmentDronePlugin
             }
 
             int slotCount = inventory.GetEquipmentSlotCount();
+            // An inventory without a slot yet still records its first one as empty, because firing
+            // can create it with the consumed Tricorn in it.
+            if (slotCount == 0)
+            {
+                result.Add(new EquipmentSnapshot { slot = 0, set = 0, state = EquipmentState.empty });
+            }
             // Every slot and every set in it is captured, not just the active one, because a
             // transform may touch any of them.
             for (uint slot = 0; slot < slotCount; slot++)

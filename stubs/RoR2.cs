@@ -388,7 +388,7 @@ namespace RoR2
 
     public struct EquipmentState
     {
-        internal static readonly EquipmentState empty = new EquipmentState { equipmentIndex = EquipmentIndex.None };
+        public static readonly EquipmentState empty = new EquipmentState { equipmentIndex = EquipmentIndex.None };
 
         public EquipmentIndex equipmentIndex;
         public byte charges;
@@ -718,9 +718,18 @@ namespace RoR2.Items
 {
     public static class MultiShopCardUtils
     {
-        /// The game's own card effect belongs to a card the buyer holds; nothing here holds one.
+        /// The game's own card effect: a card with a charge in the buyer's slot refunds a tenth of the
+        /// cost, keeps a multishop open and spends the charge.
         public static void OnPurchase(CostTypeDef.PayCostContext context, int moneyCost) =>
-            On.RoR2.Items.MultiShopCardUtils.onPurchase.Wrap((purchase, cost) => { })(context, moneyCost);
+            On.RoR2.Items.MultiShopCardUtils.onPurchase.Wrap((purchase, cost) =>
+            {
+                EquipmentSlot slot = purchase.activatorMaster.GetBody().equipmentSlot;
+                if (slot.equipmentIndex != DLC1Content.Equipment.MultiShopCard.equipmentIndex || slot.stock <= 0)
+                    return;
+                purchase.activatorMaster.GiveMoney((uint)(cost / 10));
+                purchase.purchasedObject.GetComponent<ShopTerminalBehavior>()?.serverMultiShopController?.SetCloseOnTerminalPurchase(purchase.purchasedObject.GetComponent<PurchaseInteraction>(), false);
+                slot.OnEquipmentExecuted();
+            })(context, moneyCost);
     }
 }
 

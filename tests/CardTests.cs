@@ -50,6 +50,7 @@ public class CardTests : HostTest
         Hold(player, DLC1Content.Equipment.MultiShopCard);
         Buy(player);
         Assert.Equal(2, drone.GetBody().equipmentSlot.stock);
+        Assert.Equal(55u, player.money);
     }
 
     [Fact]

@@ -65,6 +65,11 @@ public class TargetingTests : HostTest
         Game.Step();
         Assert.Equal("Prefabs/RecyclerBadIndicator on CrosshairPickup", IndicatorShown());
 
+        Set("General", "Enabled", false);
+        Game.Step();
+        Assert.Equal("none", IndicatorShown());
+        Set("General", "Enabled", true);
+
         Object.Destroy(underCrosshair.gameObject);
         Game.Step();
         Assert.Equal("none", IndicatorShown());
@@ -142,6 +147,16 @@ public class TargetingTests : HostTest
         Assert.Equal(ownersEquipment, OwnersEquipment());
         Assert.Empty(CharacterMasterNotificationQueue.transformNotifications);
         Assert.Equal(DLC1Content.Equipment.BossHunterConsumed.equipmentIndex, drone.inventory.currentEquipmentIndex);
+    }
+
+    [Fact]
+    public void TricornThroughAnOwnerWithoutEquipmentLeavesTheOwnerEmptyHanded()
+    {
+        Hold(drone, DLC1Content.Equipment.BossHunter);
+        CharacterBody boss = Boss(0f, 20f);
+        PressOwnersKey();
+        Assert.False(boss.healthComponent.alive);
+        Assert.Equal(EquipmentIndex.None, player.inventory.currentEquipmentIndex);
     }
 
     private string OwnersEquipment() => string.Join(", ",
