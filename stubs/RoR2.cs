@@ -719,7 +719,7 @@ namespace RoR2.Items
     public static class MultiShopCardUtils
     {
         /// The game's own card effect: a card with a charge in the buyer's slot refunds a tenth of the
-        /// cost, keeps a multishop open and spends the charge.
+        /// cost and spends the charge.
         public static void OnPurchase(CostTypeDef.PayCostContext context, int moneyCost) =>
             On.RoR2.Items.MultiShopCardUtils.onPurchase.Wrap((purchase, cost) =>
             {
@@ -727,7 +727,6 @@ namespace RoR2.Items
                 if (slot.equipmentIndex != DLC1Content.Equipment.MultiShopCard.equipmentIndex || slot.stock <= 0)
                     return;
                 purchase.activatorMaster.GiveMoney((uint)(cost / 10));
-                purchase.purchasedObject.GetComponent<ShopTerminalBehavior>()?.serverMultiShopController?.SetCloseOnTerminalPurchase(purchase.purchasedObject.GetComponent<PurchaseInteraction>(), false);
                 slot.OnEquipmentExecuted();
             })(context, moneyCost);
     }
