@@ -34,7 +34,7 @@ namespace BetterEquipmentDronePlugin
         internal static ConfigEntry<bool> manualAimedEquipment;
         internal static ConfigEntry<bool> matchOwnerCooldown;
         internal static ConfigEntry<int> cooldownPercent;
-        internal static ConfigEntry<BepInEx.Configuration.KeyboardShortcut> droneCrowdfunderKey;
+        internal static ConfigEntry<KeyboardShortcut> droneCrowdfunderKey;
         internal static ConfigEntry<bool> mirrorOwnerItems;
         internal static ConfigEntry<string> mirroredItems;
         internal static ConfigEntry<bool> warHornBuffsOwner;
@@ -134,7 +134,7 @@ namespace BetterEquipmentDronePlugin
 
             // Defaults to G; the binding is read on every frame in Update, so rebinding needs no
             // restart.
-            droneCrowdfunderKey = Config.Bind("Crowdfunder", "DroneCrowdfunder", new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.G),
+            droneCrowdfunderKey = Config.Bind("Crowdfunder", "DroneCrowdfunder", new KeyboardShortcut(KeyCode.G),
                 "Toggles whether your own drones fire The Crowdfunder, paying per bullet from your gold. Vanilla leaves it inert on a drone because a minion master has no money. Every player with the mod gets their own toggle; it starts off on each run.");
 
             mirrorOwnerItems = Config.Bind("ItemMirroring", "MirrorOwnerItems", true,
