@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
 
@@ -71,7 +72,7 @@ namespace BetterEquipmentDronePlugin
             Inventory ownerInventory = ownerBody ? ownerBody.inventory : null;
             // Taken before orig runs, because firing on the owner's slot can transform the owner's
             // equipment.
-            System.Collections.Generic.List<EquipmentSnapshot> ownerSnapshot = Snapshot(ownerInventory);
+            List<EquipmentSnapshot> ownerSnapshot = Snapshot(ownerInventory);
             CharacterMaster ownerMaster = ownerBody ? ownerBody.master : null;
 
             bool performed;
@@ -112,9 +113,9 @@ namespace BetterEquipmentDronePlugin
         /// <summary>
         /// Every slot and set of an inventory, with what is in it.
         /// </summary>
-        private static System.Collections.Generic.List<EquipmentSnapshot> Snapshot(Inventory inventory)
+        private static List<EquipmentSnapshot> Snapshot(Inventory inventory)
         {
-            System.Collections.Generic.List<EquipmentSnapshot> result = new System.Collections.Generic.List<EquipmentSnapshot>();
+            List<EquipmentSnapshot> result = new List<EquipmentSnapshot>();
             // A missing inventory gives an empty snapshot, which makes Restore a no-op.
             if (!inventory)
             {
@@ -142,7 +143,7 @@ namespace BetterEquipmentDronePlugin
             return result;
         }
 
-        private static void Restore(Inventory inventory, System.Collections.Generic.List<EquipmentSnapshot> snapshot)
+        private static void Restore(Inventory inventory, List<EquipmentSnapshot> snapshot)
         {
             if (!inventory)
             {
