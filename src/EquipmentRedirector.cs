@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -244,8 +245,8 @@ namespace BetterEquipmentDronePlugin
             // dual-applied.
             dualApply.ExceptWith(blocked);
 
-            Log.Info($"Kept at vanilla behaviour ({blocked.Count}): {string.Join(", ", System.Linq.Enumerable.Select(blocked, def => def.name))}");
-            Log.Info($"Applied to drone as well as owner ({dualApply.Count}): {string.Join(", ", System.Linq.Enumerable.Select(dualApply, def => def.name))}");
+            Log.Info($"Kept at vanilla behaviour ({blocked.Count}): {string.Join(", ", blocked.Select(def => def.name))}");
+            Log.Info($"Applied to drone as well as owner ({dualApply.Count}): {string.Join(", ", dualApply.Select(def => def.name))}");
         }
 
         private static void Add(HashSet<EquipmentDef> set, EquipmentDef def)
