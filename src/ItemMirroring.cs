@@ -41,7 +41,7 @@ namespace BetterEquipmentDronePlugin
                 mirrored.Add(def);
             }
             Log.Info($"Mirroring owner items onto drones ({mirrored.Count}): "
-                + string.Join(", ", mirrored.ConvertAll(d => d.name).ToArray()));
+                + string.Join(", ", mirrored.ConvertAll(d => d.name)));
         }
 
         internal static void Tick(float deltaTime)
