@@ -138,13 +138,13 @@ namespace BetterEquipmentDronePlugin
                 return;
             }
 
-            // Case 1: the buyer's own card already handled the purchase.
+            // The buyer's own card already handled the purchase.
             if (buyerCardUsable)
             {
                 return;
             }
 
-            // Case 2 / 3: own minions first, then (optionally) other players' minions.
+            // Own minions first, then (optionally) other players' minions.
             EquipmentSlot targetSlot = FindMinionCardSlot(activator)
                 ?? FindOtherPlayersMinionCardSlot(activator);
             if (!targetSlot)
