@@ -300,8 +300,8 @@ internal static class DroneTargeting
     private static HurtBox AliveOrNull(HurtBox hurtBox) => hurtBox && hurtBox.healthComponent && hurtBox.healthComponent.alive ? hurtBox : null;
 
     /// <summary>
-    /// The indicator is found or added only when this is called, so each slot gets at most one
-    /// component and it is created lazily.
+    /// Writes the slot's currentTarget as a UserTargetInfo built from a hurt box, or from a pickup
+    /// in the overload below.
     /// </summary>
     private static void SetTarget(EquipmentSlot slot, HurtBox hurtBox) => currentTargetField.SetValue(slot, hurtBoxTargetConstructor.Invoke(new object[] { hurtBox }));
 
