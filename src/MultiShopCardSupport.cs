@@ -27,8 +27,8 @@ namespace BetterEquipmentDronePlugin
             // Read before orig, because the buyer's own card spends its charge there and a card on
             // its last charge would then look unusable to the check below.
             bool buyerCardUsable = GetUsableCardSlot(context.activatorMaster);
-            // orig runs first so the buyer's own card, if usable, applies its effect before the
-            // minion check.
+            // orig runs before the minion check so the buyer's own card, if usable, applies its
+            // effect first.
             orig.Invoke(context, moneyCost);
 
             if (!NetworkServer.active)
